@@ -41,6 +41,7 @@ namespace Jallevel.Norvedex.Talbevia.QueueExecutionManager.Execution.InternalExe
             // serialize writers. The retry loop below handles file contention.
             lock (FileToWritePath)
             {
+                Directory.CreateDirectory(FileDirectory);
                 var isWritten = false;
                 var attempt = 0;
 
