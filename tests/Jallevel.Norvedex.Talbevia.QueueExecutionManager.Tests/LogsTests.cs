@@ -15,11 +15,20 @@ namespace Jallevel.Norvedex.Talbevia.QueueExecutionManager.Tests
             TaskManager manager = new(settings);
             string today = DateTime.Today.ToString("yyyy-MM-dd");
 
-            (_, string guid) = manager.NewTask("Missing", null, 0, true);
+            string executionLog = Path.Combine(LogsDirectory, today + "-execution.log");
 
-            WaitUntil(() => ReadLog(Path.Combine(LogsDirectory, today + "-execution.log")).Contains($"Задача Id = {guid} добавлена в очередь исполнения."));
-            WaitUntil(() => ReadLog(Path.Combine(LogsDirectory, "ErrorTasks", today + "-errors.log")).Contains(guid));
-            manager.BringResponseFromEndedTask(guid);
+            // Задачи ставятся одновременно из нескольких потоков: цикл обработки запускается один раз.
+            string[] guids = new string[4];
+            using Barrier barrier = new(guids.Length);
+            Thread[] hosts = guids.Select((guid, i) => new Thread(() => { barrier.SignalAndWait(); (_, guids[i]) = manager.NewTask("Missing", null, 0, true); })).ToArray();
+            Array.ForEach(hosts, host => host.Start());
+            Array.ForEach(hosts, host => host.Join());
+
+            WaitUntil(() => guids.All(guid => ReadLog(executionLog).Contains($"Id = {guid} будет")));
+            Assert.Single(guids, guid => ReadLog(executionLog).Contains($"задачи Id = {guid} будет запущен новый цикл обработки."));
+            WaitUntil(() => ReadLog(executionLog).Contains($"Задача Id = {guids[0]} добавлена в очередь исполнения."));
+            WaitUntil(() => ReadLog(Path.Combine(LogsDirectory, "ErrorTasks", today + "-errors.log")).Contains(guids[0]));
+            Array.ForEach(guids, guid => manager.BringResponseFromEndedTask(guid));
         }
 
         [Fact]

@@ -25,10 +25,11 @@ namespace Jallevel.Norvedex.Talbevia.QueueExecutionManager.Tests
             Assert.Equal((null, "Задача с указанным идентификатором не найдена: не существовала или уже была удалена."), manager.BringResponseFromEndedTask(guid));
 
             Assert.Equal((false, "Невозможно зарегистрировать задачу. Название задачи для исполнения не задано в запросе."), manager.NewTask(""));
+            Assert.Equal((false, "Невозможно зарегистрировать задачу. Название задачи для исполнения не задано в запросе."), manager.NewTask(" "));
         }
 
         [Fact]
-        public void UnknownType_EndsInErrorWithTheFactoryMessage()
+        public void UnknownType_EndsInErrorWithNoExecutorFound()
         {
             TaskManager manager = new(FastSettings());
 
@@ -37,7 +38,12 @@ namespace Jallevel.Norvedex.Talbevia.QueueExecutionManager.Tests
 
             var status = manager.GetTaskStatusById(guid);
             Assert.Equal(nameof(TaskStates.Error), status.State);
-            Assert.Contains(status.History!, record => record.Description!.Contains("Фабрика не нашла приемлемого исполнителя для задачи [тип = Missing;"));
+            Assert.Equal(new[]
+            {
+                "Новый статус: Created (Задача создана).",
+                "Новый статус: Starting (Задача готовится к исполнению).",
+                "Новый статус: Error (Не обнаружен приемлемый исполнитель)."
+            }, status.History!.Select(record => record.Description));
             Assert.Equal((null, ErrorResponse), manager.BringResponseFromEndedTask(guid));
         }
 

@@ -133,7 +133,7 @@ namespace RalbeRa.Standard.QueueExecutionManager.Queue
 		{
 			get
 			{
-				var process = System.Diagnostics.Process.GetCurrentProcess();
+				using var process = System.Diagnostics.Process.GetCurrentProcess();
 
 				return new GeneralInfo
 				{

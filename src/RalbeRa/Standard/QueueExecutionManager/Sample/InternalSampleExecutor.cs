@@ -17,6 +17,7 @@ namespace RalbeRa.Standard.QueueExecutionManager.Sample
 	{
 		private static readonly Random ExecutorRandom = new(Environment.TickCount);
 		private static readonly string FileDirectory = Path.Combine(AppContext.BaseDirectory, "QueueExecutionManager-Logs");
+		private static readonly object FileLock = new();
 
 		/// <summary>
 		/// Static counter with no locking, incremented once per constructed instance.
@@ -47,9 +48,8 @@ namespace RalbeRa.Standard.QueueExecutionManager.Sample
 			_stage = "Запись файла";
 			string result = $"Задача: id = {_id}, задержка = {_delayTimeSpan}, код задачи = {input}" + (_success ? " - Успех" : " - Провал");
 
-			// Locks on the path string that the property computes; each call builds a new string
-			// instance.
-			lock (FileToWritePath)
+			// One static lock serializes the writers of all executors.
+			lock (FileLock)
 			{
 				bool writed = false;
 				int circle = 0;

@@ -52,9 +52,9 @@ namespace Jallevel.Norvedex.Talbevia.QueueExecutionManager.Execution
                 Directory.Exists(settings.ExternalExecutorsDirectory))
             {
                 // Only the subfolder named after the executor is searched, including nested
-                // folders; the first matching DLL wins. GetFiles throws if that subfolder does not
-                // exist.
-                var externalExecutorAssemblyPath = Directory.GetFiles(Path.Combine(settings.ExternalExecutorsDirectory, executorName ?? ""), $"{executorName}.dll", SearchOption.AllDirectories).FirstOrDefault();
+                // folders; the first matching DLL wins. Without that subfolder nothing is found.
+                var externalExecutorDirectory = Path.Combine(settings.ExternalExecutorsDirectory, executorName ?? "");
+                var externalExecutorAssemblyPath = Directory.Exists(externalExecutorDirectory) ? Directory.GetFiles(externalExecutorDirectory, $"{executorName}.dll", SearchOption.AllDirectories).FirstOrDefault() : null;
 
                 if (externalExecutorAssemblyPath != null)
                 {

@@ -79,7 +79,7 @@ namespace Jallevel.Norvedex.Talbevia.QueueExecutionManager.Queue
         {
             _logger.LogInfo("Добавление задачи на исполнение.");
 
-            if (string.IsNullOrEmpty(taskTypeName))
+            if (string.IsNullOrWhiteSpace(taskTypeName))
             {
                 string nullTypeResponse = "Невозможно зарегистрировать задачу. Название задачи для исполнения не задано в запросе.";
                 _logger.LogWarning(nullTypeResponse);
@@ -98,19 +98,21 @@ namespace Jallevel.Norvedex.Talbevia.QueueExecutionManager.Queue
                 _queue.Sort();
 
                 _logger.LogInfo("Задача Id = " + taskGuid + " добавлена в очередь исполнения.");
-            }
 
-            // _isWorkerOn is read without the queue lock and is set only once RunTasks begins, so
-            // two quick calls can each start a loop.
-            if (_isWorkerOn)
-            {
-                _logger.LogInfo("Цикл обработки задач уже запущен. Задача Id = " + taskGuid + " будет выполнена в ходе запущенного цикла.");
-            }
-            else
-            {
-                _logger.LogInfo("Цикл обработки ещё не был не запущен. Для выполнения задачи Id = " + taskGuid + " будет запущен новый цикл обработки.");
-                _worker = new Thread(RunTasks);
-                _worker.Start();
+                // _isWorkerOn is checked and set under the queue lock, under which the loop also
+                // clears it on finding the queue empty: two calls never start two loops, and a
+                // loop that is ending never leaves a new task without one.
+                if (_isWorkerOn)
+                {
+                    _logger.LogInfo("Цикл обработки задач уже запущен. Задача Id = " + taskGuid + " будет выполнена в ходе запущенного цикла.");
+                }
+                else
+                {
+                    _isWorkerOn = true;
+                    _logger.LogInfo("Цикл обработки ещё не был не запущен. Для выполнения задачи Id = " + taskGuid + " будет запущен новый цикл обработки.");
+                    _worker = new Thread(RunTasks);
+                    _worker.Start();
+                }
             }
             return (true, taskGuid);
         }
@@ -175,7 +177,7 @@ namespace Jallevel.Norvedex.Talbevia.QueueExecutionManager.Queue
         {
             get
             {
-                Process thisProcess = Process.GetCurrentProcess();
+                using Process thisProcess = Process.GetCurrentProcess();
                 return new GeneralInfo
                 {
                     OperatingSystem = Environment.OSVersion.ToString(),
@@ -240,9 +242,9 @@ namespace Jallevel.Norvedex.Talbevia.QueueExecutionManager.Queue
         /// </summary>
         private void RunTasks()
         {
-            // Only tasks in the executing state count toward the limit. Because the check is limit
-            // < count, with a limit of 50 the queue counts as full only at 51 executing tasks. A
-            // limit of 0 or below disables the check.
+            // Starting and executing tasks count toward the limit, the task being started among
+            // them. Because the check is limit < count, with a limit of 50 and 50 running, the 51st
+            // task goes back to waiting. A limit of 0 or below disables the check.
             bool IsQueueFull()
             {
                 int executingTasks = _queue.ExecutingCount;
@@ -426,19 +428,22 @@ namespace Jallevel.Norvedex.Talbevia.QueueExecutionManager.Queue
                     // Проверить: что очередь не опустела
                     lock (_queue)
                         if (_queue.Count == 0)
+                        {
+                            _isWorkerOn = false;
                             break;
+                        }
 
                 } // while (true) - цикл обработки очереди задач до полного истощения
             }
             catch (Exception e)
             {
+                // Cleared after a crash so that the next NewTask starts a new loop.
+                _isWorkerOn = false;
                 _logger.LogError("Глобальная ошибка выполнения цикла обработки задач.", e);
             }
             finally
             {
                 _logger.LogInfo("Выполнение цикла обработки задач завершено.");
-                // Cleared in finally so that after a crash the next NewTask starts a new loop.
-                _isWorkerOn = false;
             }
         }
 

@@ -52,7 +52,7 @@ namespace Jallevel.Norvedex.CustomGroup.StandardSolutions.QueueExecutionManager.
 		{
 			get
 			{
-				var currentProcess = System.Diagnostics.Process.GetCurrentProcess();
+				using var currentProcess = System.Diagnostics.Process.GetCurrentProcess();
 
 				var result = new GeneralInfo
 				{
@@ -124,7 +124,7 @@ namespace Jallevel.Norvedex.CustomGroup.StandardSolutions.QueueExecutionManager.
 		{
 			_logger.LogInfo("Добавление задачи на исполнение.");
 
-			if (string.IsNullOrEmpty(taskTypeName))
+			if (string.IsNullOrWhiteSpace(taskTypeName))
 			{
 				var msgNoWorkType = "Невозможно зарегистрировать задачу. Название задачи для исполнения не задано в запросе.";
 				_logger.LogWarning(msgNoWorkType);
@@ -216,9 +216,9 @@ namespace Jallevel.Norvedex.CustomGroup.StandardSolutions.QueueExecutionManager.
 
 		private void RunTasks()
 		{
-			// Counts only executing tasks, not starting ones. A limit below 1 disables the check.
-			// The queue counts as full only when the executing count is strictly above the limit,
-			// so with a limit of 50, a 51st running task is still allowed.
+			// Counts starting and executing tasks, the task being started among them. A limit below
+			// 1 disables the check. The queue counts as full when that count is above the limit, so
+			// with a limit of 50 and 50 running, the 51st task goes back to waiting.
 			bool IsQueueFull()
 			{
 				var executing = _queue.ExecutingCount;

@@ -16,6 +16,8 @@ namespace Jallevel.Norvedex.Talbevia.QueueExecutionManager.Execution.InternalExe
 
         private static readonly string FileDirectory = Path.Combine(AppContext.BaseDirectory, "QueueExecutionManager-Logs");
 
+        private static readonly object FileLock = new();
+
         private static string FileToWritePath => Path.Combine(FileDirectory, "InternalSampleExecutor.log");
 
         public InternalSampleExecutor()
@@ -37,9 +39,9 @@ namespace Jallevel.Norvedex.Talbevia.QueueExecutionManager.Execution.InternalExe
 
             _stage = "Запись файла";
             var message = $"Задача: id = {_id}, задержка = {_delayTimeSpan}, код задачи = {input}" + (_success ? " - Успех" : " - Провал");
-            // The lock is on the path string, which is a new string on every call; it does not
-            // serialize writers. The retry loop below handles file contention.
-            lock (FileToWritePath)
+            // One static lock serializes the writers of all executors; the retry loop below
+            // handles contention with other processes.
+            lock (FileLock)
             {
                 Directory.CreateDirectory(FileDirectory);
                 var isWritten = false;
