@@ -7,7 +7,7 @@ namespace Jallevel.Norvedex.Talbevia.QueueExecutionManager.Execution
 {
     internal static class ExecutorsFactory
     {
-        private static readonly List<Type> ExecutorsCaсhe = new();
+        private static readonly List<Type> ExecutorsCache = new();
 
         /// <summary>
         /// Looks up "&lt;taskTypeName&gt;Executor" in four places: the cache, this assembly, loaded
@@ -20,7 +20,7 @@ namespace Jallevel.Norvedex.Talbevia.QueueExecutionManager.Execution
             var executorName = taskTypeName + "Executor";
 
             // The cache holds types, not instances, so every call creates a fresh executor.
-            if (ExecutorsCaсhe.FirstOrDefault(x => x.Name == executorName) is { } cachedExecutorType) return (IExecutor)Activator.CreateInstance(cachedExecutorType);
+            if (ExecutorsCache.FirstOrDefault(x => x.Name == executorName) is { } cachedExecutorType) return (IExecutor)Activator.CreateInstance(cachedExecutorType);
 
             //2 - ищем в текущей сборке
             var internalExecutorType = Assembly.GetExecutingAssembly().GetTypes()
@@ -29,7 +29,7 @@ namespace Jallevel.Norvedex.Talbevia.QueueExecutionManager.Execution
 
             if (internalExecutorType != null)
             {
-                ExecutorsCaсhe.Add(internalExecutorType);
+                ExecutorsCache.Add(internalExecutorType);
                 return (IExecutor)Activator.CreateInstance(internalExecutorType);
             }
 
@@ -41,7 +41,7 @@ namespace Jallevel.Norvedex.Talbevia.QueueExecutionManager.Execution
 
             if (inDomainExecutorType != null)
             {
-                ExecutorsCaсhe.Add(inDomainExecutorType);
+                ExecutorsCache.Add(inDomainExecutorType);
                 return (IExecutor)Activator.CreateInstance(inDomainExecutorType);
             }
 
@@ -68,7 +68,7 @@ namespace Jallevel.Norvedex.Talbevia.QueueExecutionManager.Execution
 
                         if (externalExecutorType != null)
                         {
-                            ExecutorsCaсhe.Add(externalExecutorType);
+                            ExecutorsCache.Add(externalExecutorType);
                             return (IExecutor)Activator.CreateInstance(externalExecutorType);
                         }
                     }
