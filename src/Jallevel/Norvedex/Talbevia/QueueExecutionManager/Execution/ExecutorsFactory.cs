@@ -53,7 +53,7 @@ namespace Jallevel.Norvedex.Talbevia.QueueExecutionManager.Execution
             {
                 // Only the subfolder named after the executor is searched, including nested
                 // folders; the first matching DLL wins. Without that subfolder nothing is found.
-                var externalExecutorDirectory = Path.Combine(settings.ExternalExecutorsDirectory, executorName ?? "");
+                var externalExecutorDirectory = Path.Combine(settings.ExternalExecutorsDirectory, executorName);
                 var externalExecutorAssemblyPath = Directory.Exists(externalExecutorDirectory) ? Directory.GetFiles(externalExecutorDirectory, $"{executorName}.dll", SearchOption.AllDirectories).FirstOrDefault() : null;
 
                 if (externalExecutorAssemblyPath != null)
