@@ -16,7 +16,7 @@ namespace RalbeRa.Standard.QueueExecutionManager.Sample
 	internal sealed class InternalSampleExecutor : IExecutor
 	{
 		private static readonly Random ExecutorRandom = new(Environment.TickCount);
-		private static readonly string FileDirectory = Path.Combine(AppContext.BaseDirectory, "QueueExecutionManager-Logs");
+		private static readonly string FileDirectory = Constants.BaseLogsDirectory;
 		private static readonly object FileLock = new();
 
 		/// <summary>

@@ -1,3 +1,4 @@
+using Jallevel.Norvedex.Talbevia.QueueExecutionManager.Tools.Globals;
 using Jallevel.Norvedex.Talbevia.QueueExecutionManagerInterfaces;
 
 namespace Jallevel.Norvedex.Talbevia.QueueExecutionManager.Queue
@@ -81,14 +82,14 @@ namespace Jallevel.Norvedex.Talbevia.QueueExecutionManager.Queue
             Guid = Id.ToString(),
             TypeName = TaskTypeName,
             Priority = Priority,
-            CreatedAt = CreatedAt.ToString("yyyy-MM-dd HH:mm:ss.fff"),
-            UpdatedAt = UpdatedAt.ToString("yyyy-MM-dd HH:mm:ss.fff"),
+            CreatedAt = CreatedAt.ToString(Constants.DateTimeToStringFormat),
+            UpdatedAt = UpdatedAt.ToString(Constants.DateTimeToStringFormat),
             State = State.ToString(),
             ExecutorStatus = Executor?.GetStatus(),
             IsProcessAlive = ExecutionThread?.IsAlive ?? false,
             History = TaskHistory.Select(x => new Tools.Status.WorkTaskHistoryRecord
             {
-                DateTime = x.RoseAt.ToString("yyyy-MM-dd HH:mm:ss.fff"),
+                DateTime = x.RoseAt.ToString(Constants.DateTimeToStringFormat),
                 Description = "Новый статус: " + x.NewState + (string.IsNullOrWhiteSpace(x.Comment) ? "." : $" ({x.Comment}).")
             }).ToList()
         };

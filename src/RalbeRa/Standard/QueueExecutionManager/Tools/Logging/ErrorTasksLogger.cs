@@ -15,7 +15,7 @@ namespace RalbeRa.Standard.QueueExecutionManager.Tools.Logging
 	internal static class ErrorTasksLogger
 	{
 		private static readonly object Lock = new();
-		private static readonly string LogsDirectory = Path.Combine(AppContext.BaseDirectory, "QueueExecutionManager-Logs", "ErrorTasks");
+		private static readonly string LogsDirectory = Path.Combine(Constants.BaseLogsDirectory, "ErrorTasks");
 
 		internal static void WriteTask(WorkTask errorWorkTask)
 		{
@@ -27,7 +27,7 @@ namespace RalbeRa.Standard.QueueExecutionManager.Tools.Logging
 
 			var logMessage = Environment.NewLine
 							+ new string('=', 30) + Environment.NewLine
-							+ DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + Environment.NewLine
+							+ DateTime.Now.ToString(Constants.DateTimeToStringFormat) + Environment.NewLine
 							+ JsonSerializer.Serialize(errorWorkTask.Status, Constants.GetJsonOptions(writeIndented: true))
 							+ Environment.NewLine;
 

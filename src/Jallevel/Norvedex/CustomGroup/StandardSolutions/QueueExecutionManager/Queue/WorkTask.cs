@@ -3,6 +3,7 @@ namespace Jallevel.Norvedex.CustomGroup.StandardSolutions.QueueExecutionManager.
 using QueueExecutionManagerInterfaces;
 using Tools.Status;
 using Tools.Logging;
+using Tools.Globals;
 
 internal sealed class WorkTask : IComparable<WorkTask>
 {
@@ -91,14 +92,14 @@ internal sealed class WorkTask : IComparable<WorkTask>
         Guid = Id.ToString(),
         TypeName = TaskTypeName,
         Priority = Priority,
-        CreatedAt = CreatedAt.ToString("yyyy-MM-dd HH:mm:ss.fff"),
-        UpdatedAt = UpdatedAt.ToString("yyyy-MM-dd HH:mm:ss.fff"),
+        CreatedAt = CreatedAt.ToString(Constants.DateTimeToStringFormat),
+        UpdatedAt = UpdatedAt.ToString(Constants.DateTimeToStringFormat),
         State = State.ToString(),
         ExecutorStatus = Executor?.GetStatus(),
         IsProcessAlive = ExecutionThread?.IsAlive ?? false,
         History = TaskHistory.Select(x => new WorkTaskHistoryRecord
         {
-            DateTime = x.RoseAt.ToString("yyyy-MM-dd HH:mm:ss.fff"),
+            DateTime = x.RoseAt.ToString(Constants.DateTimeToStringFormat),
             Description = $"Новый статус: {x.NewState}" +
                           $"{(string.IsNullOrWhiteSpace(x.Comment)?"." : $" ({x.Comment}).")}"
         }).ToList()

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
+using Jallevel.Norvedex.CustomGroup.StandardSolutions.QueueExecutionManager.Tools.Globals;
 using Jallevel.Norvedex.CustomGroup.StandardSolutions.QueueExecutionManagerInterfaces;
 
 namespace Jallevel.Norvedex.CustomGroup.StandardSolutions.QueueExecutionManager.Sample
@@ -21,7 +22,7 @@ namespace Jallevel.Norvedex.CustomGroup.StandardSolutions.QueueExecutionManager.
 
         private static readonly Random ExecutorRandom = new Random(Environment.TickCount);
 
-        private static readonly string FileDirectory = Path.Combine(AppContext.BaseDirectory, "QueueExecutionManager-Logs");
+        private static readonly string FileDirectory = Constants.BaseLogsDirectory;
 
         private static readonly object FileLock = new object();
 

@@ -1,3 +1,4 @@
+using Jallevel.Norvedex.Talbevia.QueueExecutionManager.Tools.Globals;
 using Jallevel.Norvedex.Talbevia.QueueExecutionManagerInterfaces;
 // ReSharper disable UnusedType.Global
 #pragma warning disable CS1998
@@ -14,7 +15,7 @@ namespace Jallevel.Norvedex.Talbevia.QueueExecutionManager.Execution.InternalExe
         private readonly bool _success;
         private string _stage;
 
-        private static readonly string FileDirectory = Path.Combine(AppContext.BaseDirectory, "QueueExecutionManager-Logs");
+        private static readonly string FileDirectory = Constants.BaseLogsDirectory;
 
         private static readonly object FileLock = new();
 

@@ -24,7 +24,7 @@ namespace Jallevel.Norvedex.Talbevia.QueueExecutionManager.Tools.Logging
         /// <summary>
         /// Папка для журналов.
         /// </summary>
-        private static readonly string LogsDirectory = Path.Combine(AppContext.BaseDirectory, "QueueExecutionManager-Logs", "ErrorTasks");
+        private static readonly string LogsDirectory = Path.Combine(Constants.BaseLogsDirectory, "ErrorTasks");
 
         #endregion Поля.
 
@@ -49,7 +49,7 @@ namespace Jallevel.Norvedex.Talbevia.QueueExecutionManager.Tools.Logging
             // A line of 30 '=' separates entries; the status is written as indented JSON so each
             // failed task reads as one block.
             string logMessage = Environment.NewLine + new string('=', 30) + Environment.NewLine +
-                                DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + Environment.NewLine + 
+                                DateTime.Now.ToString(Constants.DateTimeToStringFormat) + Environment.NewLine + 
                                 JsonSerializer.Serialize(errorWorkTask.Status, Constants.GetJsonOptions(true)) + Environment.NewLine;
 
             // Retries up to 300 times at 100 ms, so a caller can block for about 30 s; after that

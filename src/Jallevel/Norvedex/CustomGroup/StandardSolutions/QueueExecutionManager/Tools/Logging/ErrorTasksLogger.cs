@@ -14,7 +14,7 @@ namespace Jallevel.Norvedex.CustomGroup.StandardSolutions.QueueExecutionManager.
 	internal static class ErrorTasksLogger
     {
         private static readonly object Lock = new object();
-        private static readonly string LogsDirectory = Path.Combine(AppContext.BaseDirectory, "QueueExecutionManager-Logs", "ErrorTasks");
+        private static readonly string LogsDirectory = Path.Combine(Constants.BaseLogsDirectory, "ErrorTasks");
 
         internal static void WriteTask(WorkTask errorWorkTask)
         {
@@ -29,7 +29,7 @@ namespace Jallevel.Norvedex.CustomGroup.StandardSolutions.QueueExecutionManager.
             }
 
             string str = Environment.NewLine + new string('=', 30) + Environment.NewLine;
-            str += $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}{Environment.NewLine}";
+            str += DateTime.Now.ToString(Constants.DateTimeToStringFormat) + Environment.NewLine;
             str += JsonSerializer.Serialize(errorWorkTask.Status, Constants.GetJsonOptions(true)) + Environment.NewLine;
 
             // One static lock serialises all error-log writes; each write is retried up to 300
