@@ -227,7 +227,7 @@ namespace RalbeRa.Standard.QueueExecutionManager.Queue
 					if (allowInstantRun == true)
 						allowInstantRun = false;
 					else
-						Thread.Sleep((int)queueCooldown.TotalMilliseconds);
+						Thread.Sleep(queueCooldown);
 
 					//Проверка и сброс потоков выполнения, которые по неизвестным причинам отсутствуют в списке запущенных потоков  операционной системы (по идее, такого не должно быть)
 					lock (_queue)

@@ -43,7 +43,7 @@ namespace RalbeRa.Standard.QueueExecutionManager.Sample
 		public async Task<ExecutionResult> ExecuteAsync(object? input)
 		{
 			_stage = "Ожидание";
-			await Task.Delay((int)_delayTimeSpan.TotalMilliseconds);
+			await Task.Delay(_delayTimeSpan);
 
 			_stage = "Запись файла";
 			string result = $"Задача: id = {_id}, задержка = {_delayTimeSpan}, код задачи = {input}" + (_success ? " - Успех" : " - Провал");

@@ -293,7 +293,7 @@ namespace Jallevel.Norvedex.Talbevia.QueueExecutionManager.Queue
                     }
                     else
                     {
-                        Thread.Sleep((int)queueCooldownTimeSpan.TotalMilliseconds);
+                        Thread.Sleep(queueCooldownTimeSpan);
                     }
 
                     // Обработать статусы задач в очереди.

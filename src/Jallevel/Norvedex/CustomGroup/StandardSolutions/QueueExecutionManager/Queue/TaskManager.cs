@@ -270,7 +270,7 @@ namespace Jallevel.Norvedex.CustomGroup.StandardSolutions.QueueExecutionManager.
 					{
 						// There is no sleep on the first pass, so a newly added task starts
 						// without waiting for the cooldown.
-						Thread.Sleep((int)queueCooldown.TotalMilliseconds); // С учётом остальной части цикла данный вызов определяет минимальный период запуска новой итерации цикла обработки задач.
+						Thread.Sleep(queueCooldown); // С учётом остальной части цикла данный вызов определяет минимальный период запуска новой итерации цикла обработки задач.
 					}
 
 					// Перевод в статус ошибки задач, потоки исполнения которых завершились

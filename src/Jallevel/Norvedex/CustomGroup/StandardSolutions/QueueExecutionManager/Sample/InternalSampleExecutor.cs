@@ -51,7 +51,7 @@ namespace Jallevel.Norvedex.CustomGroup.StandardSolutions.QueueExecutionManager.
         public async Task<ExecutionResult> ExecuteAsync(object input)
         {
             _stage = "Ожидание";
-            await Task.Delay((int)_delayTimeSpan.TotalMilliseconds);
+            await Task.Delay(_delayTimeSpan);
 
             _stage = "Запись файла";
             var message = "Задача: id = "

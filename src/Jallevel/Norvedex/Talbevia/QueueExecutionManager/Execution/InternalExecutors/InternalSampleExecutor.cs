@@ -36,7 +36,7 @@ namespace Jallevel.Norvedex.Talbevia.QueueExecutionManager.Execution.InternalExe
         public async Task<ExecutionResult> ExecuteAsync(object input)
         {
             _stage = "Ожидание";
-            await Task.Delay((int)_delayTimeSpan.TotalMilliseconds);
+            await Task.Delay(_delayTimeSpan);
 
             _stage = "Запись файла";
             var message = $"Задача: id = {_id}, задержка = {_delayTimeSpan}, код задачи = {input}" + (_success ? " - Успех" : " - Провал");
