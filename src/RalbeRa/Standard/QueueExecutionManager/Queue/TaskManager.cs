@@ -281,11 +281,9 @@ namespace RalbeRa.Standard.QueueExecutionManager.Queue
 					//Проверка заполненности очереди
 					lock (_queue)
 					{
-						var isQueueFull = IsQueueFull();
-
 						// When the queue is full, the start pass and the empty-queue exit check
 						// are both skipped until the next pass.
-						if (isQueueFull == true)
+						if (IsQueueFull())
 							continue;
 					}
 

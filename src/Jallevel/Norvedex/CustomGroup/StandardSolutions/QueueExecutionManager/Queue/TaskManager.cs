@@ -54,7 +54,7 @@ namespace Jallevel.Norvedex.CustomGroup.StandardSolutions.QueueExecutionManager.
 			{
 				using var currentProcess = System.Diagnostics.Process.GetCurrentProcess();
 
-				var result = new GeneralInfo
+				return new GeneralInfo
 				{
 					OperatingSystem = Environment.OSVersion.ToString(),
 					Version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? string.Empty,
@@ -64,8 +64,6 @@ namespace Jallevel.Norvedex.CustomGroup.StandardSolutions.QueueExecutionManager.
 					User = $"{Environment.UserDomainName}\\{Environment.UserName}",
 					IsRunning = _isWorkerOn
 				};
-
-				return result;
 			}
 		}
 

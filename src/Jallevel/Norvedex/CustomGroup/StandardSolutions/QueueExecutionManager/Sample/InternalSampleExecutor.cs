@@ -95,13 +95,12 @@ namespace Jallevel.Norvedex.CustomGroup.StandardSolutions.QueueExecutionManager.
 
         public Dictionary<string, string> GetStatus()
         {
-            var result = new Dictionary<string, string>
+            return new Dictionary<string, string>
             {
                 {"Delay", _delayTimeSpan.ToString()},
                 {"Id", _id.ToString()},
                 {"Stage", _stage}
             };
-            return result;
         }
     }
 }

@@ -36,13 +36,12 @@ namespace Jallevel.Norvedex.Talbevia.QueueExecutionManager.Tools.Globals
         {
             // A new options object is built on every call. Basic Latin and Cyrillic pass through
             // unescaped, so Russian messages stay readable in logs and responses.
-            var res = new JsonSerializerOptions
+            return new JsonSerializerOptions
             {
                 Encoder = JavaScriptEncoder.Create(UnicodeRanges.BasicLatin, UnicodeRanges.Cyrillic),
                 WriteIndented = writeIndented,
                 ReadCommentHandling = JsonCommentHandling.Skip
             };
-            return res;
         }
 
         #endregion Статические методы

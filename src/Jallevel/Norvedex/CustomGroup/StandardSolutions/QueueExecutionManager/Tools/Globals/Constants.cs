@@ -18,13 +18,12 @@ namespace Jallevel.Norvedex.CustomGroup.StandardSolutions.QueueExecutionManager.
 		/// </summary>
 		internal static JsonSerializerOptions GetJsonOptions(bool writeIndented)
 		{
-			var options = new JsonSerializerOptions
+			return new JsonSerializerOptions
 			{
 				Encoder = JavaScriptEncoder.Create(UnicodeRanges.BasicLatin, UnicodeRanges.Cyrillic),
 				WriteIndented = writeIndented,
 				ReadCommentHandling = JsonCommentHandling.Skip
 			};
-			return options;
 		}
 	}
 }
