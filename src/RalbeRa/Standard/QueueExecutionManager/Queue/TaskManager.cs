@@ -322,14 +322,14 @@ namespace RalbeRa.Standard.QueueExecutionManager.Queue
 								var executingTasksCountsByType = _queue.CountByNames(x => x.State == TaskStates.Starting || x.State == TaskStates.Executing);
 								// A type missing from TasksLimits, or with a limit of 0 or less,
 								// has no per-type cap.
-								var lastExecutingCount = _settings.TasksLimits.TryGetValue(taskToStart.TaskTypeName, out int limitByTaskTypeName) ? limitByTaskTypeName : 0;
-								if (lastExecutingCount > 0)
+								var currentTypeLimit = _settings.TasksLimits.TryGetValue(taskToStart.TaskTypeName, out int limitByTaskTypeName) ? limitByTaskTypeName : 0;
+								if (currentTypeLimit > 0)
 								{
 									// Subtracts 1 to leave out the task itself. For example, with
 									// a limit of 10 and 11 tasks Starting or Executing, the count
 									// is 10 and the task waits.
 									var currentExecutingCount = (executingTasksCountsByType.TryGetValue(taskToStart.TaskTypeName, out int executingWorksCount) ? executingWorksCount : 0) - 1;
-									if (currentExecutingCount >= lastExecutingCount)
+									if (currentExecutingCount >= currentTypeLimit)
 									{
 										taskToStart.SetState(TaskStates.Waiting, "Очередь задач переполнена", wasWaiting);
 										// Later tasks of the same type in this pass wait without

@@ -51,8 +51,8 @@ namespace RalbeRa.Standard.QueueExecutionManager.Sample
 			// One static lock serializes the writers of all executors.
 			lock (FileLock)
 			{
-				bool writed = false;
-				int circle = 0;
+				bool isWritten = false;
+				int failedAttempts = 0;
 
 				// Same 300 × 100 ms retry pattern as the loggers; on failure the result is still
 				// returned.
@@ -61,14 +61,14 @@ namespace RalbeRa.Standard.QueueExecutionManager.Sample
 					try
 					{
 						File.AppendAllText(FileToWritePath, result + Environment.NewLine);
-						writed = true;
+						isWritten = true;
 					}
 					catch
 					{
-						circle++;
+						failedAttempts++;
 						Thread.Sleep(100);
 					}
-				} while (writed == false && circle < 300);
+				} while (isWritten == false && failedAttempts < 300);
 			}
 
 			_stage = "Завершение";

@@ -33,8 +33,8 @@ namespace RalbeRa.Standard.QueueExecutionManager.Tools.Logging
 
 			lock (Lock)
 			{
-				bool writed = false;
-				int circle = 0;
+				bool isWritten = false;
+				int failedAttempts = 0;
 
 				// Retries every 100 ms up to 300 times (about 30 seconds) while the file is busy;
 				// after that the entry is silently lost.
@@ -47,14 +47,14 @@ namespace RalbeRa.Standard.QueueExecutionManager.Tools.Logging
 							logMessage
 						);
 
-						writed = true;
+						isWritten = true;
 					}
 					catch
 					{
-						circle++;
+						failedAttempts++;
 						Thread.Sleep(100);
 					}
-				} while (writed == false && circle < 300);
+				} while (isWritten == false && failedAttempts < 300);
 			}
 		}
 	}

@@ -82,8 +82,8 @@ namespace RalbeRa.Standard.QueueExecutionManager.Tools.Logging
 			// The static lock covers every Logger instance, since they all share one file.
 			lock (Lock)
 			{
-				bool writed = false;
-				int circle = 0;
+				bool isWritten = false;
+				int failedAttempts = 0;
 
 				// Same retry policy as ErrorTasksLogger: 300 tries 100 ms apart, after which the
 				// line is dropped.
@@ -96,14 +96,14 @@ namespace RalbeRa.Standard.QueueExecutionManager.Tools.Logging
 							logMessage + Environment.NewLine
 						);
 
-						writed = true;
+						isWritten = true;
 					}
 					catch
 					{
-						circle++;
+						failedAttempts++;
 						Thread.Sleep(100);
 					}
-				} while (writed == false && circle < 300);
+				} while (isWritten == false && failedAttempts < 300);
 			}
 		}
 	}

@@ -28,9 +28,9 @@ namespace Jallevel.Norvedex.CustomGroup.StandardSolutions.QueueExecutionManager.
                 }
             }
 
-            string str = Environment.NewLine + new string('=', 30) + Environment.NewLine;
-            str += DateTime.Now.ToString(Constants.DateTimeToStringFormat) + Environment.NewLine;
-            str += JsonSerializer.Serialize(errorWorkTask.Status, Constants.GetJsonOptions(true)) + Environment.NewLine;
+            string logMessage = Environment.NewLine + new string('=', 30) + Environment.NewLine;
+            logMessage += DateTime.Now.ToString(Constants.DateTimeToStringFormat) + Environment.NewLine;
+            logMessage += JsonSerializer.Serialize(errorWorkTask.Status, Constants.GetJsonOptions(true)) + Environment.NewLine;
 
             // One static lock serialises all error-log writes; each write is retried up to 300
             // times at 100 ms, about 30 s, and then the entry is silently dropped.
@@ -44,7 +44,7 @@ namespace Jallevel.Norvedex.CustomGroup.StandardSolutions.QueueExecutionManager.
                     {
                         // The file name uses today's date, so entries written after midnight go to
                         // the next day's file.
-                        File.AppendAllText(Path.Combine(LogsDirectory, DateTime.Today.ToString("yyyy-MM-dd") + "-errors.log"), str);
+                        File.AppendAllText(Path.Combine(LogsDirectory, DateTime.Today.ToString("yyyy-MM-dd") + "-errors.log"), logMessage);
                         writeComplete = true;
                     }
                     catch
